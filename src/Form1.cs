@@ -533,8 +533,7 @@ namespace WeltaTra.ServerUi
 
             MonitoramentoDto monitoramento = new MonitoramentoDto()
             {
-                Pulseira = pulseira,
-                FrequenciaCardiaca = Convert.ToInt32(mensagem.Substring(7, 2))
+                Pulseira = pulseira
             };
 
             for (int i = 0; i < medicoes.Length; i++)

@@ -1,0 +1,17 @@
+namespace WeltaTra.Domain.Dto
+{
+    public class MonitoramentoDto
+    {
+        public PulseiraDto Pulseira { get; set; }
+
+        public int? FrequenciaCardiaca { get; set; }
+
+        public int? Sistolica { get; set; }
+
+        public int? Diastolica { get; set; }
+
+        public int? Saturacao { get; set; }
+
+        public decimal? AcucarNoSangue { get; set; }
+    }
+}

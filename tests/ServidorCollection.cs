@@ -1,0 +1,9 @@
+using Xunit;
+
+namespace WeltaTra.ServerUi.Tests
+{
+    [CollectionDefinition(nameof(ServidorCollection))]
+    public class ServidorCollection : ICollectionFixture<ServidorFixture>
+    {
+    }
+}
