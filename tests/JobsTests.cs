@@ -124,34 +124,21 @@ namespace WeltaTra.ServerUi.Tests
             }
         }
 
-        [Fact]
-        public void FrequenciaCardiacaEPressao_PostaOsTres()
+        [Theory]
+        [InlineData("IWAPHT,60,130,85#", "IWBPHT", null, null)]
+        [InlineData("IWAPHP,60,130,85,95,90#", "IWBPHP", 95, 90)]
+        public void FrequenciaCardiacaEPressao_PostaAsLeiturasDaMensagem(string mensagem, string resposta, int? saturacao, int? acucar)
         {
             using (var relogio = Servidor.Logar())
             {
-                Assert.Equal(Resposta("IWBPHT", relogio.Imei), relogio.Enviar("IWAPHT,60,130,85#"));
+                Assert.Equal(Resposta(resposta, relogio.Imei), relogio.Enviar(mensagem));
 
                 JToken monitoramento = Servidor.Recebidos("Monitoramentos", relogio.Imei).Single();
                 Assert.Equal(60, (int)monitoramento["FrequenciaCardiaca"]);
                 Assert.Equal(130, (int)monitoramento["Sistolica"]);
                 Assert.Equal(85, (int)monitoramento["Diastolica"]);
-                Assert.Null((int?)monitoramento["Saturacao"]);
-            }
-        }
-
-        [Fact]
-        public void FrequenciaCardiacaCompleta_PostaOsCinco()
-        {
-            using (var relogio = Servidor.Logar())
-            {
-                Assert.Equal(Resposta("IWBPHP", relogio.Imei), relogio.Enviar("IWAPHP,60,130,85,95,90#"));
-
-                JToken monitoramento = Servidor.Recebidos("Monitoramentos", relogio.Imei).Single();
-                Assert.Equal(60, (int)monitoramento["FrequenciaCardiaca"]);
-                Assert.Equal(130, (int)monitoramento["Sistolica"]);
-                Assert.Equal(85, (int)monitoramento["Diastolica"]);
-                Assert.Equal(95, (int)monitoramento["Saturacao"]);
-                Assert.Equal(90m, (decimal)monitoramento["AcucarNoSangue"]);
+                Assert.Equal(saturacao, (int?)monitoramento["Saturacao"]);
+                Assert.Equal(acucar, (decimal?)monitoramento["AcucarNoSangue"]);
             }
         }
 
