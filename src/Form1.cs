@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Diagnostics;
@@ -23,7 +24,7 @@ namespace WeltaTra.ServerUi
     {
         private static string JournalNo;
 
-        private static IDictionary<string, StateObject> Conexoes = new Dictionary<string, StateObject>();
+        private static IDictionary<string, StateObject> Conexoes = new ConcurrentDictionary<string, StateObject>();
 
         private static Socket Listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
@@ -154,6 +155,10 @@ namespace WeltaTra.ServerUi
             {
                 FecharTodosOsSockets(s);
             }
+            catch (SocketException)
+            {
+                s.BeginAccept(AceitarCallback, s);
+            }
         }
 
         private async void ReceberMensagens(StateObject state)
@@ -199,12 +204,24 @@ namespace WeltaTra.ServerUi
 
                 if (bytesRead == 0)
                 {
+                    state.CloseConnection(Conexoes);
                     return;
                 }
 
-                state.Mensagem = Encoding.ASCII.GetString(state.buffer, 0, bytesRead);
+                state.Pendente += Encoding.ASCII.GetString(state.buffer, 0, bytesRead);
 
-                await DefinirComando(state);
+                // Cada mensagem termina em '#' e o resto espera a próxima leitura; o que chega sem '#' e curto demais para ser mensagem segue como está
+                int fim = state.Pendente.Contains("#") || state.Pendente.Length > 5 ? state.Pendente.IndexOf('#') + 1 : state.Pendente.Length;
+
+                while (fim > 0 && workSocket.Connected)
+                {
+                    state.Mensagem = state.Pendente.Substring(0, fim);
+                    state.Pendente = state.Pendente.Substring(fim);
+
+                    await DefinirComando(state);
+
+                    fim = state.Pendente.IndexOf('#') + 1;
+                }
 
                 if (workSocket.Connected)
                 {
@@ -379,10 +396,7 @@ namespace WeltaTra.ServerUi
 
             state.Pulseira = pulseiraSalva;
 
-            if (!Conexoes.ContainsKey(imei))
-            {
-                Conexoes.Add(imei, state);
-            }
+            Conexoes[imei] = state;
 
             var dataEHora = DateTime.UtcNow.ToString("yyyyMMddHHmmss");
             dataEHora = dataEHora + ",-3";
@@ -416,8 +430,8 @@ namespace WeltaTra.ServerUi
                     Data = data,
                     Latitude = state.Mensagem.Substring(13, 10),
                     Longitude = state.Mensagem.Substring(23, 11),
-                    Velocidade = Convert.ToDecimal(state.Mensagem.Substring(34, 5)),
-                    Angulo = Convert.ToDecimal(state.Mensagem.Substring(45, 6)),
+                    Velocidade = Convert.ToDecimal(state.Mensagem.Substring(34, 5), CultureInfo.InvariantCulture),
+                    Angulo = Convert.ToDecimal(state.Mensagem.Substring(45, 6), CultureInfo.InvariantCulture),
                     Pulseira = state.Pulseira
                 };
 
@@ -476,8 +490,8 @@ namespace WeltaTra.ServerUi
                     Data = data,
                     Latitude = mensagemCortada[0].Substring(13, 10),
                     Longitude = mensagemCortada[0].Substring(23, 11),
-                    Velocidade = Convert.ToDecimal(mensagemCortada[0].Substring(34, 5)),
-                    Angulo = Convert.ToDecimal(mensagemCortada[0].Substring(45, 6)),
+                    Velocidade = Convert.ToDecimal(mensagemCortada[0].Substring(34, 5), CultureInfo.InvariantCulture),
+                    Angulo = Convert.ToDecimal(mensagemCortada[0].Substring(45, 6), CultureInfo.InvariantCulture),
                     Pulseira = pulseira
                 };
 
@@ -610,7 +624,7 @@ namespace WeltaTra.ServerUi
                         monitoramento.Saturacao = Convert.ToInt32(medicao);
                         break;
                     case 4:
-                        monitoramento.AcucarNoSangue = Convert.ToDecimal(medicao);
+                        monitoramento.AcucarNoSangue = Convert.ToDecimal(medicao, CultureInfo.InvariantCulture);
                         break;
                 }
             }
@@ -699,16 +713,19 @@ namespace WeltaTra.ServerUi
         // Receive buffer.  
         public byte[] buffer = new byte[BufferSize]; //array de bytes  
         public string Mensagem { get; set; }
+        // Recebido e ainda sem o '#' que fecha a mensagem
+        public string Pendente { get; set; } = "";
 
         public PulseiraDto Pulseira { get; set; }
 
         public void CloseConnection(IDictionary<string, StateObject> conexoes)
         {
-            if (WorkSocket != null && WorkSocket.Connected)
+            if (WorkSocket != null)
             {
                 try
                 {
-                    WorkSocket.Shutdown(SocketShutdown.Both);
+                    if (WorkSocket.Connected)
+                        WorkSocket.Shutdown(SocketShutdown.Both);
                 }
                 finally
                 {

@@ -126,8 +126,8 @@ namespace WeltaTra.ServerUi.Tests
 
         [Theory]
         [InlineData("IWAPHT,60,130,85#", "IWBPHT", null, null)]
-        [InlineData("IWAPHP,60,130,85,95,90#", "IWBPHP", 95, 90)]
-        public void FrequenciaCardiacaEPressao_PostaAsLeiturasDaMensagem(string mensagem, string resposta, int? saturacao, int? acucar)
+        [InlineData("IWAPHP,60,130,85,95,5.6#", "IWBPHP", 95, 5.6)]
+        public void FrequenciaCardiacaEPressao_PostaAsLeiturasDaMensagem(string mensagem, string resposta, int? saturacao, double? acucar)
         {
             using (var relogio = Servidor.Logar())
             {
@@ -138,7 +138,25 @@ namespace WeltaTra.ServerUi.Tests
                 Assert.Equal(130, (int)monitoramento["Sistolica"]);
                 Assert.Equal(85, (int)monitoramento["Diastolica"]);
                 Assert.Equal(saturacao, (int?)monitoramento["Saturacao"]);
-                Assert.Equal(acucar, (decimal?)monitoramento["AcucarNoSangue"]);
+                Assert.Equal(acucar, (double?)monitoramento["AcucarNoSangue"]);
+            }
+        }
+
+        [Fact]
+        public void Mensagens_PartidaEmDuasLeiturasEDuasNumaLeitura()
+        {
+            using (var relogio = Servidor.Logar())
+            {
+                relogio.Escrever("IWAPHT,60");
+                Thread.Sleep(500);
+                string respostas = relogio.Enviar(",130,85#IWAPTM#") ?? "", parte;
+                string esperado = Resposta("IWBPHT", relogio.Imei) + Resposta("IWBPTM," + Servidor.JournalNo, relogio.Imei);
+
+                while (respostas.Length < esperado.Length && !string.IsNullOrEmpty(parte = relogio.Ler(2000)))
+                    respostas += parte;
+
+                Assert.Equal(esperado, respostas);
+                Assert.Equal(130, (int)Servidor.Recebidos("Monitoramentos", relogio.Imei).Single()["Sistolica"]);
             }
         }
 
@@ -172,6 +190,21 @@ namespace WeltaTra.ServerUi.Tests
         }
 
         [Fact]
+        public void ComandoDoOperador_VaiParaONovoLoginDoImei()
+        {
+            using (var antigo = Servidor.Logar())
+            using (var novo = new Relogio(Servidor.Porta, antigo.Imei))
+            using (var operador = new Relogio(Servidor.Porta))
+            {
+                novo.Enviar($"IWAP00{novo.Imei}#");
+                operador.Escrever($"LOCALIZACAO_ATUAL:{novo.Imei}#");
+
+                Assert.StartsWith("IWBP16,", novo.Ler());
+                Assert.Null(antigo.Ler(1000));
+            }
+        }
+
+        [Fact]
         public void ComandoDoOperador_ParaImeiSemLoginNaoEnviaNada()
         {
             using (var relogio = Servidor.Logar())
@@ -189,6 +222,17 @@ namespace WeltaTra.ServerUi.Tests
             using (var relogio = new Relogio(Servidor.Porta))
             {
                 Assert.Equal("", relogio.Enviar("IWAP"));
+            }
+        }
+
+        [Fact]
+        public void Desconexao_RelogioQueEncerraTemOSocketFechado()
+        {
+            using (var relogio = Servidor.Logar())
+            {
+                relogio.FecharEnvio();
+
+                Assert.Equal("", relogio.Ler());
             }
         }
 

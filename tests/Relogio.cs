@@ -26,6 +26,14 @@ namespace WeltaTra.ServerUi.Tests
             Cliente.GetStream().Write(dados, 0, dados.Length);
         }
 
+        /// <summary>
+        /// Closes the sending side, as a watch that ends its connection.
+        /// </summary>
+        public void FecharEnvio()
+        {
+            Cliente.Client.Shutdown(SocketShutdown.Send);
+        }
+
         public string Enviar(string mensagem)
         {
             Escrever(mensagem);

@@ -13,7 +13,8 @@ namespace WeltaTra.ServerUi.Tests
 {
     /// <summary>
     /// Starts what README's start command starts: the web API stand-in and the built program under Mono,
-    /// with the program's own App.config; the display comes from the caller (xvfb-run).
+    /// with the program's own App.config, in the pt-BR culture (comma as decimal separator); the display comes
+    /// from the caller (xvfb-run).
     /// </summary>
     public class ServidorFixture : IDisposable
     {
@@ -49,7 +50,9 @@ namespace WeltaTra.ServerUi.Tests
 
         private void Iniciar(string exe, string argumentos)
         {
-            Processos.Add(Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {argumentos}") { UseShellExecute = false }));
+            var inicio = new ProcessStartInfo("mono", $"\"{exe}\" {argumentos}") { UseShellExecute = false };
+            inicio.EnvironmentVariables["LANG"] = "pt_BR.UTF-8";
+            Processos.Add(Process.Start(inicio));
         }
 
         private static void Aguardar(Action tentativa)
