@@ -211,7 +211,10 @@ namespace WeltaTra.ServerUi
                 state.Pendente += Encoding.ASCII.GetString(state.buffer, 0, bytesRead);
 
                 // Cada mensagem termina em '#' e o resto espera a próxima leitura; o que chega sem '#' e curto demais para ser mensagem segue como está
-                int fim = state.Pendente.Contains("#") || state.Pendente.Length > 5 ? state.Pendente.IndexOf('#') + 1 : state.Pendente.Length;
+                int fim = state.Pendente.IndexOf('#') + 1;
+
+                if (fim == 0 && state.Pendente.Length <= 5)
+                    fim = state.Pendente.Length;
 
                 while (fim > 0 && workSocket.Connected)
                 {
