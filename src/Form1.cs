@@ -340,38 +340,38 @@ namespace WeltaTra.ServerUi
 
                 switch (comando)
                 {
-                    case "AP00":
+                    case Comandos.Login:
                         await RealizarLogin(state);
                         break;
-                    case "AP01":
+                    case Comandos.Localizacao:
                         await CapturarLocalizacao(state);
                         break;
-                    case "AP02":
-                        Responder(state, "BP02");
+                    case Comandos.MultiplasBases:
+                        Responder(state, Respostas.MultiplasBases);
                         break;
-                    case "AP03":
+                    case Comandos.BatimentosCardiacos:
                         await CapturarBatimentoCardiaco(state);
                         break;
-                    case "AP07":
-                        Responder(state, "BP07");
+                    case Comandos.MensagemDeAudio:
+                        Responder(state, Respostas.MensagemDeAudio);
                         break;
-                    case "AP10":
+                    case Comandos.Alarme:
                         await CapturarAlarme(state);
                         break;
-                    case "AP49":
+                    case Comandos.FrequenciaCardiaca:
                         await CapturarFrequenciaCardiaca(state, comando);
                         break;
-                    case "APHT":
+                    case Comandos.FrequenciaCardiacaEPressaoSanguinea:
                         await CaputrarFrequenciaCardiacaEPressaoSanguinea(state, comando);
                         break;
-                    case "APHP":
+                    case Comandos.FrequenciaCardiacaCompleta:
                         await CapturarFrequenciaCardiacaCompleta(state, comando);
                         break;
-                    case "AP50":
-                        Responder(state, "BP50");
+                    case Comandos.Temperatura:
+                        Responder(state, Respostas.Temperatura);
                         break;
-                    case "APTM":
-                        Responder(state, "BPTM", "," + JournalNo);
+                    case Comandos.Desconhecido:
+                        Responder(state, Respostas.Desconhecido, "," + JournalNo);
                         break;
                 }
             }
@@ -404,7 +404,7 @@ namespace WeltaTra.ServerUi
             var dataEHora = DateTime.UtcNow.ToString("yyyyMMddHHmmss");
             dataEHora = dataEHora + ",-3";
 
-            Responder(state, "BP00", "," + dataEHora);
+            Responder(state, Respostas.Login, "," + dataEHora);
         }
 
         private async Task CapturarLocalizacao(StateObject state)
@@ -443,7 +443,7 @@ namespace WeltaTra.ServerUi
                 await service.Post(localizacao);
             }
 
-            Responder(state, "BP01");
+            Responder(state, Respostas.Localizacao);
         }
 
         private async Task CapturarBatimentoCardiaco(StateObject state)
@@ -459,7 +459,7 @@ namespace WeltaTra.ServerUi
             PulseiraService service = new PulseiraService();
             await service.Put(state.Pulseira);
 
-            Responder(state, "BP03");
+            Responder(state, Respostas.BatimentosCardiacos);
         }
 
         private async Task CapturarAlarme(StateObject state)
@@ -537,7 +537,7 @@ namespace WeltaTra.ServerUi
 
             }
 
-            Responder(state, "BP10");
+            Responder(state, Respostas.Alarme);
         }
 
         private async Task CapturarFrequenciaCardiaca(StateObject state, string comando)
@@ -567,7 +567,7 @@ namespace WeltaTra.ServerUi
             MonitoramentoService service = new MonitoramentoService();
             await service.Post(monitoramento);
 
-            Responder(state, "BP49");
+            Responder(state, Respostas.FrequenciaCardiaca);
         }
 
         private async Task CaputrarFrequenciaCardiacaEPressaoSanguinea(StateObject state, string comando)
@@ -598,7 +598,7 @@ namespace WeltaTra.ServerUi
             MonitoramentoService service = new MonitoramentoService();
             await service.Post(monitoramento);
 
-            Responder(state, "BPHT");
+            Responder(state, Respostas.FrequenciaCardiacaEPressaoSanguinea);
         }
 
         private async Task CapturarFrequenciaCardiacaCompleta(StateObject state, string comando)
@@ -635,7 +635,7 @@ namespace WeltaTra.ServerUi
             MonitoramentoService service = new MonitoramentoService();
             await service.Post(monitoramento);
 
-            Responder(state, "BPHP");
+            Responder(state, Respostas.FrequenciaCardiacaCompleta);
         }
 
         private void SolicitarLocalizacaoAtual(StateObject state)
@@ -650,7 +650,7 @@ namespace WeltaTra.ServerUi
 
             string complemento = "," + imei + "," + JournalNo;
 
-            Responder(state, "BP16", complemento);
+            Responder(state, Comandos.SolicitacaoDeLocalizacaoAtual, complemento);
         }
 
         private void DefinirModoDeTrabalho(StateObject state)
@@ -666,7 +666,7 @@ namespace WeltaTra.ServerUi
 
             string complemento = "," + imei + "," + JournalNo + "," + modo;
 
-            Responder(state, "BP33", complemento);
+            Responder(state, Comandos.DefinirModoDeTrabalho, complemento);
         }
 
         private void DefinirIntervaloDeLeitura(StateObject state)
@@ -682,7 +682,7 @@ namespace WeltaTra.ServerUi
 
             string complemento = "," + imei + "," + JournalNo + ",1," + segundos;
 
-            Responder(state, "BP86", complemento);
+            Responder(state, Comandos.IntervaloDeLeitura, complemento);
         }
 
         private void Resetar(StateObject state)
@@ -697,7 +697,7 @@ namespace WeltaTra.ServerUi
 
             string complemento = "," + imei + "," + JournalNo + "#";
 
-            Responder(state, "BP17", complemento);
+            Responder(state, Comandos.Resetar, complemento);
         }
 
         private void ComandoInvalido(StateObject state)
