@@ -100,7 +100,7 @@ namespace WeltaTra.ServerUi
                 .Select(x => x.GetValue(null))
                 .Cast<string>();
 
-            IEnumerable<string> Comandosespostas = typeof(Comandos)
+            IEnumerable<string> comandos = typeof(Comandos)
                 .GetFields(BindingFlags.Public | BindingFlags.Static)
                 .Where(x => x.IsLiteral && !x.IsInitOnly)
                 .Select(x => x.GetValue(null))
@@ -108,7 +108,7 @@ namespace WeltaTra.ServerUi
 
             ComandosAceitos.AddRange(ComandosRecebiveis);
             ComandosAceitos.AddRange(ComandosEnviaveis);
-            ComandosAceitos.AddRange(Comandosespostas);
+            ComandosAceitos.AddRange(comandos);
             ComandosAceitos.AddRange(respostas);
         }
 
@@ -131,43 +131,43 @@ namespace WeltaTra.ServerUi
 
         private void AceitarCallback(IAsyncResult ar)
         {
-            var s = (Socket)ar.AsyncState;
+            var listener = (Socket)ar.AsyncState;
 
             try
             {
-                var h = s.EndAccept(ar);
+                var handler = listener.EndAccept(ar);
 
                 StateObject state = new StateObject
                 {
-                    WorkSocket = h,
+                    WorkSocket = handler,
                     Pulseira = new PulseiraDto()
                 };
 
                 ReceberMensagens(state);
 
                 PublicarMsg(
-                    $"Novo smartwatch conectado Imei: {state.Pulseira.Imei} -  number: [${h.GetHashCode()}], aguardando mensagem." +
+                    $"Novo smartwatch conectado Imei: {state.Pulseira.Imei} -  number: [${handler.GetHashCode()}], aguardando mensagem." +
                     Environment.NewLine);
 
-                s.BeginAccept(AceitarCallback, s);
+                listener.BeginAccept(AceitarCallback, listener);
             }
             catch (ObjectDisposedException)
             {
-                FecharTodosOsSockets(s);
+                FecharTodosOsSockets(listener);
             }
             catch (SocketException)
             {
-                s.BeginAccept(AceitarCallback, s);
+                listener.BeginAccept(AceitarCallback, listener);
             }
         }
 
         private async void ReceberMensagens(StateObject state)
         {
-            var s = state.WorkSocket;
+            var workSocket = state.WorkSocket;
 
-            s.ReceiveTimeout = 1200000;
+            workSocket.ReceiveTimeout = 1200000;
 
-            s.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0, ReceberCallback, state);
+            workSocket.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0, ReceberCallback, state);
 
             if (state.Mensagem != null)
             {
@@ -362,7 +362,7 @@ namespace WeltaTra.ServerUi
                         await CapturarFrequenciaCardiaca(state, comando);
                         break;
                     case Comandos.FrequenciaCardiacaEPressaoSanguinea:
-                        await CaputrarFrequenciaCardiacaEPressaoSanguinea(state, comando);
+                        await CapturarFrequenciaCardiacaEPressaoSanguinea(state, comando);
                         break;
                     case Comandos.FrequenciaCardiacaCompleta:
                         await CapturarFrequenciaCardiacaCompleta(state, comando);
@@ -570,7 +570,7 @@ namespace WeltaTra.ServerUi
             Responder(state, Respostas.FrequenciaCardiaca);
         }
 
-        private async Task CaputrarFrequenciaCardiacaEPressaoSanguinea(StateObject state, string comando)
+        private async Task CapturarFrequenciaCardiacaEPressaoSanguinea(StateObject state, string comando)
         {
             var pulseira = state.Pulseira;
 
