@@ -198,9 +198,7 @@ namespace WeltaTra.ServerUi
                     throw new SocketException();
                 }
 
-                int bytesRead;
-
-                bytesRead = workSocket.EndReceive(asyncResult);
+                int bytesRead = workSocket.EndReceive(asyncResult);
 
                 if (bytesRead == 0)
                 {
@@ -418,7 +416,7 @@ namespace WeltaTra.ServerUi
             DateTime data = DateTime.ParseExact(state.Mensagem.Substring(6, 6), "yyMMdd",
                 CultureInfo.InvariantCulture);
 
-            System.TimeSpan time = System.TimeSpan.ParseExact(state.Mensagem.Substring(39, 6), "hhmmss",
+            TimeSpan time = TimeSpan.ParseExact(state.Mensagem.Substring(39, 6), "hhmmss",
                 CultureInfo.InvariantCulture);
 
             data = data.Add(time);
@@ -466,14 +464,12 @@ namespace WeltaTra.ServerUi
         {
             var pulseira = state.Pulseira;
 
-            string mensagem = state.Mensagem;
-
-            string[] mensagemCortada = mensagem.Split(',');
+            string[] mensagemCortada = state.Mensagem.Split(',');
 
             DateTime data = DateTime.ParseExact(mensagemCortada[0].Substring(6, 6), "yyMMdd",
                 CultureInfo.InvariantCulture);
 
-            System.TimeSpan time = System.TimeSpan.ParseExact(mensagemCortada[0].Substring(39, 6), "hhmmss",
+            TimeSpan time = TimeSpan.ParseExact(mensagemCortada[0].Substring(39, 6), "hhmmss",
                 CultureInfo.InvariantCulture);
 
             data = data.Add(time);
@@ -502,11 +498,9 @@ namespace WeltaTra.ServerUi
                 await service.Post(localizacao);
             }
 
-            var tipoAlarme = mensagemCortada[5];
-
             TipoDeAlarme tipoDeAlarme = default(TipoDeAlarme);
 
-            switch (tipoAlarme)
+            switch (mensagemCortada[5])
             {
                 case "01":
                     tipoDeAlarme = TipoDeAlarme.SOS;
@@ -544,9 +538,7 @@ namespace WeltaTra.ServerUi
         {
             var pulseira = state.Pulseira;
 
-            string mensagem = state.Mensagem;
-
-            string[] medicoes = MensagemHelper.Medicoes(mensagem, comando);
+            string[] medicoes = MensagemHelper.Medicoes(state.Mensagem, comando);
 
             MonitoramentoDto monitoramento = new MonitoramentoDto()
             {
