@@ -8,13 +8,13 @@ using Xunit;
 namespace WeltaTra.ServerUi.Tests
 {
     [Collection(nameof(ServidorCollection))]
-    public class JobsTests
+    public class ServidorTests
     {
         private const string Posicao = "080524{0}2232.9806N11404.9355E000.1061830323.8706000908000502,460,0,9520,3671";
 
         private readonly ServidorFixture Servidor;
 
-        public JobsTests(ServidorFixture servidor)
+        public ServidorTests(ServidorFixture servidor)
         {
             Servidor = servidor;
         }
